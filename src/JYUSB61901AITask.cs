@@ -807,7 +807,7 @@ namespace JYUSB61901
 
 					var tmpAsyncCheck = 0;
 					byte stopped;
-					ulong transferCount;
+					uint transferCount;
 					if ((tmpAsyncCheck = USB61902Import.UD_AI_AsyncCheck(_devHandle.CardID, out stopped, out transferCount)) != 0)
 					{
 						JYLog.Print(JYLogLevel.WARN, "UD_AI_AsyncCheck Failed! Error Code:{0}", tmpAsyncCheck);
@@ -2106,21 +2106,22 @@ namespace JYUSB61901
 					if ((ret = USB61902Import.UD_AI_AsyncReTrigNextReady(_devHandle.CardID,
 							out onceHalfReady, out retrigStopped, out transferCount)) == 0)
 					{
-						//有新的数据写入
-						if (transferCount > _finiteRetriggerFetchSamples)
+						var nearestOfM = GetNearestOfMBlocksize((uint)SamplesToAcquire, _devHandle.AIDBFBlockSize);
+						//有一个完整的触发数据块写入
+						if (transferCount >= _finiteRetriggerFetchSamples + nearestOfM * Channels.Count)
 						{
-							var nearestOfM = GetNearestOfMBlocksize((uint)SamplesToAcquire, _devHandle.AIDBFBlockSize);
 							ret = USB61902Import.UD_AI_AsyncBufferTransfer(_devHandle.CardID, _AIReadbuffer_alignment,
 								(uint)_finiteRetriggerFetchSamples, (uint)(nearestOfM * Channels.Count));
 							// The offset moves forward one rounded trigger block. The copy and the
 							// return value are the total number fetched so far, which
 							// ThdAcquireData offsets back by one block.
 							_finiteRetriggerFetchSamples += (int)(nearestOfM * (ulong)Channels.Count);
+							// The last block ends the task: stopped is reported with it.
+							stopped = retrigStopped == 1 && transferCount == _finiteRetriggerFetchSamples;
 							Marshal.Copy(_AIReadbuffer_alignment, retbuffer, 0, _finiteRetriggerFetchSamples);
 							return _finiteRetriggerFetchSamples;
 						}
-						// On the final retrigger stop, the acquisition is cleared, and stopped is
-						// reported only on this path.
+						// A stop with no whole block left to fetch clears the acquisition here.
 						if (retrigStopped == 1 && transferCount != _finiteRetriggerFetchSamples)
 						{
 							stopped = retrigStopped == 1;
