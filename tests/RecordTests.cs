@@ -36,7 +36,8 @@ namespace JYUSB61901.Tests
 			Assert.True(grew);
 			Assert.True(length >= 1.5);
 			Assert.True(task.WaitUntilDone(1000));
-
+			// The file is closed just after recordDone is set.
+			Thread.Sleep(100);
 			var bytes = File.ReadAllBytes(task.Record.FilePath);
 			Assert.True(bytes.Length >= 1500 * 2 * 2);
 			for (var i = 0; i < bytes.Length / 2; i++)
