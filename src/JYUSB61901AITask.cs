@@ -888,8 +888,8 @@ namespace JYUSB61901
 			{
 				return;
 			}
-			//采集线程，背景线程，该线程会立即停止
-			if (_thdAcquireData.IsAlive && !_thdAcquireData.Join(200))
+			//采集线程，背景线程，该线程会立即停止；采集线程自己调用Stop时不等待自己
+			if (_thdAcquireData != Thread.CurrentThread && _thdAcquireData.IsAlive && !_thdAcquireData.Join(200))
 			{
 				_thdAcquireData.Abort();
 				JYLog.Print("Acquire Thread Exit Abnormally...");
@@ -992,9 +992,8 @@ namespace JYUSB61901
 					{
 						JYLog.Print(JYLogLevel.ERROR, "ThdAcquireData 发生未知错误");
 						_threadException.AppendThreadException(new JYDriverException("Inner Exception", ex));
-						// Stop is run asynchronously because it joins this thread and would
-						// deadlock if called inline.
-						stopTaskAsync.BeginInvoke(null, null);
+						// Stop runs inline, so the board is free once TaskDone is set.
+						stopTaskAsync();
 						TaskDone = true;
 					}
 					
@@ -1007,7 +1006,7 @@ namespace JYUSB61901
 							if (stopped)
 							{
 							    JYLog.Print(JYLogLevel.DEBUG,"Finite Task Done!_enableRetrigger = {0},stopped = {1}",_enableRetrigger,stopped);
-							    stopTaskAsync.BeginInvoke(null, null);
+							    stopTaskAsync();
 							    TaskDone = true;
 							}
 						}
@@ -1016,7 +1015,7 @@ namespace JYUSB61901
 							if (_samplesFetchedPerChannel >= SamplesToAcquire)
 							{
 								JYLog.Print(JYLogLevel.DEBUG,"Finite Task Done!");
-							    stopTaskAsync.BeginInvoke(null, null);
+							    stopTaskAsync();
 							    TaskDone = true;
 							}
 						}

@@ -51,16 +51,23 @@ namespace JYUSB61901.Tests
 		{
 			StubInput.Use(StubInput.Ramp(10), StubInput.Ramp(10));
 			var task = NewTask(new AITrigger(AITriggerType.Digital, AITriggerGate.None, 3, 0));
-			var codes = new short[1000, 2];
-			for (var trigger = 0; trigger < 3; trigger++)
+			try
 			{
-				task.ReadRawData(ref codes, 1000);
-				AssertScans(codes, trigger * 1024);
+				var codes = new short[1000, 2];
+				for (var trigger = 0; trigger < 3; trigger++)
+				{
+					task.ReadRawData(ref codes, 1000);
+					AssertScans(codes, trigger * 1024);
+				}
+				Assert.True(task.WaitUntilDone(1000));
+				var next = NewTask(new AITrigger(AITriggerType.Immediate, AITriggerGate.None, 0, 0));
+				next.Start();
+				next.Stop();
 			}
-			Assert.True(task.WaitUntilDone(1000));
-			var next = NewTask(new AITrigger(AITriggerType.Immediate, AITriggerGate.None, 0, 0));
-			next.Start();
-			next.Stop();
+			finally
+			{
+				task.Stop();
+			}
 		}
 
 		[Fact]
