@@ -12,12 +12,20 @@ namespace JYUSB61901.Tests
 			return task;
 		}
 
-		static void AssertScans(short[,] codes, int firstScan)
+		/// <summary>
+		/// 读取blocks个1000次扫描的块，第k块应从输入的第k×1024次扫描开始（每次触发采集1024次扫描）
+		/// </summary>
+		static void AssertBlocks(JYUSB61901AITask task, int blocks)
 		{
-			for (var i = 0; i < codes.GetLength(0); i++)
+			var codes = new short[1000, 2];
+			for (var block = 0; block < blocks; block++)
 			{
-				Assert.Equal(StubInput.Code(firstScan + i), codes[i, 0]);
-				Assert.Equal(StubInput.Code(firstScan + i), codes[i, 1]);
+				task.ReadRawData(ref codes, 1000);
+				for (var i = 0; i < 1000; i++)
+				{
+					Assert.Equal(StubInput.Code(block * 1024 + i), codes[i, 0]);
+					Assert.Equal(StubInput.Code(block * 1024 + i), codes[i, 1]);
+				}
 			}
 		}
 
@@ -38,9 +46,7 @@ namespace JYUSB61901.Tests
 				foreach (var trigger in new[] { edge, gated, analog })
 				{
 					var task = NewTask(trigger);
-					var codes = new short[1000, 2];
-					task.ReadRawData(ref codes, 1000);
-					AssertScans(codes, 0);
+					AssertBlocks(task, 1);
 					Assert.True(task.WaitUntilDone(1000));
 				}
 			}
@@ -53,12 +59,7 @@ namespace JYUSB61901.Tests
 			var task = NewTask(new AITrigger(AITriggerType.Digital, AITriggerGate.None, 3, 0));
 			try
 			{
-				var codes = new short[1000, 2];
-				for (var trigger = 0; trigger < 3; trigger++)
-				{
-					task.ReadRawData(ref codes, 1000);
-					AssertScans(codes, trigger * 1024);
-				}
+				AssertBlocks(task, 3);
 				Assert.True(task.WaitUntilDone(1000));
 				var next = NewTask(new AITrigger(AITriggerType.Immediate, AITriggerGate.None, 0, 0));
 				next.Start();
@@ -77,12 +78,7 @@ namespace JYUSB61901.Tests
 			var task = NewTask(new AITrigger(AITriggerType.Digital, AITriggerGate.None, -1, 0));
 			try
 			{
-				var codes = new short[1000, 2];
-				for (var trigger = 0; trigger < 4; trigger++)
-				{
-					task.ReadRawData(ref codes, 1000);
-					AssertScans(codes, trigger * 1024);
-				}
+				AssertBlocks(task, 4);
 				Assert.False(task.WaitUntilDone(100));
 			}
 			finally
