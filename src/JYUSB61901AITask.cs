@@ -175,7 +175,8 @@ namespace JYUSB61901
 				// requested one.
 				_adjustedSampleRate = _devHandle.BoardClkRate / Math.Round(_devHandle.BoardClkRate / value);
 				//循环缓冲区大小设置为采样率的20倍
-				_bufLenInSamples = (int)(_adjustedSampleRate * 20);
+				if (!_bufferLenSetByUser)
+					_bufLenInSamples = (int)(_adjustedSampleRate * 20);
 			}
 		}
 		/// <summary>
@@ -780,7 +781,8 @@ namespace JYUSB61901
 					throw new JYDriverException(JYDriverExceptionPublic.ErrorParam);
 				}
 				//缓冲区默认设置20S数据，20S时间大约占用512M内存
-				_bufLenInSamples = (int)(SampleRate * 20);
+				if (!_bufferLenSetByUser)
+					_bufLenInSamples = (int)(SampleRate * 20);
 				if ((ret = ConfigContAcq()) == JYErrorCode.NoError)
 				{
 					//解决buffer尺寸不精确的问题
@@ -883,7 +885,7 @@ namespace JYUSB61901
 				return;
 			}
 			//该变量会被线程检测到
-			_taskDone = true;
+			TaskDone = true;
 			if (Mode == AIMode.Single)
 			{
 				return;
@@ -1025,6 +1027,12 @@ namespace JYUSB61901
 					//激活所有等待的事件
 					ActivateWaitEvents();
 				}
+				// A finite retrigger that stops with nothing left to fetch ends here.
+				else if (stopped && _enableRetrigger && Mode == AIMode.Finite)
+				{
+					stopTaskAsync();
+					TaskDone = true;
+				}
 				// A 1 ms sleep keeps the polling loop from holding a core busy.
 				Thread.Sleep(1);
 			}
@@ -1134,12 +1142,13 @@ namespace JYUSB61901
 					while (_recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
 					{
 						// After the loop, any remaining data is drained, limited to what is still
-						// needed to reach Record.Length. For example, with 0.5 s missing at 1000
-						// Hz and 2 channels, up to 1000 values are taken, capped at one block.
+						// needed to reach Record.Length, rounded up to a whole value so each pass
+						// takes at least one. For example, with 0.5 s missing at 1000 Hz and 2
+						// channels, up to 1000 values are taken, capped at one block.
 						var thisTimeDequeueSamples = (_localBuffer.NumOfElement >
-													  (int)((Record.Length - _recordedLength) * _adjustedSampleRate *
+													  (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate *
 															Channels.Count))
-							? (int)((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count)
+							? (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count)
 							: _localBuffer.NumOfElement;
 						thisTimeDequeueSamples = Math.Min(thisTimeDequeueSamples, readBuffer.Length);
 						_localBuffer.Dequeue(ref readBuffer, thisTimeDequeueSamples);
@@ -1285,10 +1294,11 @@ namespace JYUSB61901
 		/// </summary>
 		void ActivateWaitEvents()
 		{
-			// The loop count is read on every pass, and items put back at the tail are counted
-			// again. Each item is still visited about once, because every pass removes one item
-			// and re-enqueues at most one.
-			for (var i = 0; i < EventQueue.Count; i++)
+			// The count is read once, so each waiting item is visited once; items put back at
+			// the tail wait for the next call. The queue is locked, because the acquire and
+			// write threads both call this and readers enqueue into it.
+			lock (EventQueue)
+			for (int i = 0, count = EventQueue.Count; i < count; i++)
 			{
 				var item = EventQueue.Dequeue();
 
@@ -1314,7 +1324,7 @@ namespace JYUSB61901
 		/// <returns></returns>
 		int CreateRecordFile()
 		{
-			_fs = new FileStream(Record.FilePath, FileMode.OpenOrCreate);
+			_fs = new FileStream(Record.FilePath, FileMode.Create);
 			_wt = new BinaryWriter(_fs);
 			return 0;
 		}
@@ -2120,8 +2130,9 @@ namespace JYUSB61901
 							Marshal.Copy(_AIReadbuffer_alignment, retbuffer, 0, _finiteRetriggerFetchSamples);
 							return _finiteRetriggerFetchSamples;
 						}
-						// A stop with no whole block left to fetch clears the acquisition here.
-						if (retrigStopped == 1 && transferCount != _finiteRetriggerFetchSamples)
+						// A stop with no whole block left to fetch clears the acquisition here, and
+						// stopped is reported with no data.
+						if (retrigStopped == 1)
 						{
 							stopped = retrigStopped == 1;
 							//stop

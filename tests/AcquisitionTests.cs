@@ -111,6 +111,25 @@ namespace JYUSB61901.Tests
 		}
 
 		[Fact]
+		public void ContinuousOverflowsTheBufferLengthSetByTheUser()
+		{
+			StubInput.Use();
+			var task = NewTask(AIMode.Continuous, 1000, 0);
+			task.BufLenInSamples = 1000;
+			task.Start();
+			try
+			{
+				Thread.Sleep(1500);
+				var data = new double[100];
+				Expect.Error(JYDriverExceptionPublic.BufferOverflow, () => task.ReadData(ref data, 1000));
+			}
+			finally
+			{
+				task.Stop();
+			}
+		}
+
+		[Fact]
 		public void ContinuousKeepsTheCallOrderAndTheBoard()
 		{
 			StubInput.Use();

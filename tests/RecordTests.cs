@@ -52,6 +52,7 @@ namespace JYUSB61901.Tests
 		{
 			StubInput.Use(new[] { 1.0, 2, 3, 4 }, new[] { -1.0, -2, -3, -4 });
 			var task = NewRecordTask(RecordMode.Infinite, "infinite.bin");
+			File.WriteAllBytes(task.Record.FilePath, new byte[100000]);
 			var wrongColumns = new double[10, 3];
 			Expect.Error(JYDriverExceptionPublic.UserBufferError, () => task.GetRecordPreviewData(ref wrongColumns, 10, 100));
 			task.Start();
@@ -84,6 +85,30 @@ namespace JYUSB61901.Tests
 				Assert.Equal(Math.Round((i / 2 % 4 + 1) * 3276.8) * (i % 2 == 0 ? 1 : -1), BitConverter.ToInt16(bytes, i * 2));
 			var after = new double[10, 2];
 			Expect.Error(JYDriverExceptionPublic.CannotCall, () => task.GetRecordPreviewData(ref after));
+		}
+
+		[Fact]
+		public void FiniteRecordStoppedLessThanAValueShortEnds()
+		{
+			StubInput.Use();
+			var task = new JYUSB61901AITask(0) { Mode = AIMode.Record, SampleRate = 1000 };
+			task.AddChannel(new[] { 0, 1, 2 }, -10, 10);
+			task.Record.FilePath = Path.Combine(StubInput.Folder, "short.bin");
+			task.Record.Mode = RecordMode.Finite;
+			// Half a value more than the first record block of 256 values.
+			task.Record.Length = 256.5 / 3 / 1000;
+			task.Start();
+			double length;
+			bool done;
+			do
+			{
+				Thread.Sleep(5);
+				task.GetRecordStatus(out length, out done);
+			} while (length == 0);
+			task.Stop();
+			task.GetRecordStatus(out length, out done);
+			Assert.True(done);
+			Assert.True(length >= task.Record.Length);
 		}
 
 		[Fact]
