@@ -91,10 +91,8 @@ namespace JYUSB61901.Tests
 		public void FiniteRecordStoppedLessThanAValueShortEnds()
 		{
 			StubInput.Use();
-			var task = new JYUSB61901AITask(0) { Mode = AIMode.Record, SampleRate = 1000 };
-			task.AddChannel(new[] { 0, 1, 2 }, -10, 10);
-			task.Record.FilePath = Path.Combine(StubInput.Folder, "short.bin");
-			task.Record.Mode = RecordMode.Finite;
+			var task = NewRecordTask(RecordMode.Finite, "short.bin");
+			task.AddChannel(2, -10, 10);
 			// Half a value more than the first record block of 256 values.
 			task.Record.Length = 256.5 / 3 / 1000;
 			task.Start();
