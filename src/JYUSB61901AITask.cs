@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.IO;
 namespace JYUSB61901
 {
 	/// <summary>
@@ -77,8 +76,6 @@ namespace JYUSB61901
 		double _adjustedSampleRate;
 		//AI_buffer Overflow
 		bool _isOverflow;
-		//AI double buffer mode DataReadySignal counter
-		uint _readyCount;
 		bool _enableRetrigger;
 		//已采集样本数
 		double _recordedLength;
@@ -747,8 +744,6 @@ namespace JYUSB61901
 
 			//采集到的样点数，Fetch的次数,Fetch的样点数
 			_samplesFetchedPerChannel = 0;
-			//D2K驱动DataReady信号计数器
-			_readyCount = 0;
 			//记录是否完成属性,开始记录前设置为false
 			_recordDone = false;
 			//Record 计数器,fetch计数器
@@ -1063,7 +1058,6 @@ namespace JYUSB61901
 				{
 					if (readReady.EnqueueWait(EventQueue, 100))
 					{
-						var t = _localBuffer.NumOfElement;
 						// The condition is checked again after waking, because the wait may have
 						// ended through TaskDone or a timeout.
 						if (TaskDone || _localBuffer.NumOfElement < _recordBlockSize) continue;
