@@ -944,7 +944,7 @@ namespace JYUSB61901
 			];
 
 			var stopped = false;
-			var stopTaskAsync = new Action(() =>
+			var stopTask = new Action(() =>
 			{
 				try
 				{
@@ -990,7 +990,7 @@ namespace JYUSB61901
 						JYLog.Print(JYLogLevel.ERROR, "ThdAcquireData 发生未知错误");
 						_threadException.AppendThreadException(new JYDriverException("Inner Exception", ex));
 						// Stop runs inline, so the board is free once TaskDone is set.
-						stopTaskAsync();
+						stopTask();
 						TaskDone = true;
 					}
 					
@@ -1003,7 +1003,7 @@ namespace JYUSB61901
 							if (stopped)
 							{
 							    JYLog.Print(JYLogLevel.DEBUG,"Finite Task Done!_enableRetrigger = {0},stopped = {1}",_enableRetrigger,stopped);
-							    stopTaskAsync();
+							    stopTask();
 							    TaskDone = true;
 							}
 						}
@@ -1012,7 +1012,7 @@ namespace JYUSB61901
 							if (_samplesFetchedPerChannel >= SamplesToAcquire)
 							{
 								JYLog.Print(JYLogLevel.DEBUG,"Finite Task Done!");
-							    stopTaskAsync();
+							    stopTask();
 							    TaskDone = true;
 							}
 						}
@@ -1025,7 +1025,7 @@ namespace JYUSB61901
 				// A finite retrigger that stops with nothing left to fetch ends here.
 				else if (stopped && _enableRetrigger && Mode == AIMode.Finite)
 				{
-					stopTaskAsync();
+					stopTask();
 					TaskDone = true;
 				}
 				// A 1 ms sleep keeps the polling loop from holding a core busy.
