@@ -971,10 +971,8 @@ namespace JYUSB61901
 							// When retriggering, it skips to the start of the most recently
 							// transferred trigger block and keeps SamplesToAcquire scans from it.
 							// This drops the padding that comes from rounding to the block size.
-							var rt = from x in outputBuf.Skip(_finiteRetriggerFetchSamples - blockSize * Channels.Count)
-									 .Take(SamplesToAcquire * Channels.Count)
-									 select x;
-							EnQueueElems(rt.ToArray());
+							EnQueueElems(outputBuf.Skip(_finiteRetriggerFetchSamples - blockSize * Channels.Count)
+								.Take(SamplesToAcquire * Channels.Count).ToArray());
 						}
 						else
 						{
@@ -1418,7 +1416,7 @@ namespace JYUSB61901
 			//触发方式
 			ushort wAdTrigMode = 0;
 			//外触发电平
-			var uiAdExtLevel = (uint) 0;
+			uint uiAdExtLevel = 0;
 			//Retrigger参数
 			uint reTriggerCount = 0;
 
@@ -2048,7 +2046,7 @@ namespace JYUSB61901
 							//执行数据拷贝动作,buffer,offset,size
 							
 							Marshal.Copy(_AIReadbuffer_alignment, retbuffer, 0,
-								(int) (_AIDoubleBuffSize * (ulong)Channels.Count/2));
+								(int) (_AIDoubleBuffSize * Channels.Count/2));
 						}
 						if (retrigStopped == 1)
 						{
@@ -2063,7 +2061,7 @@ namespace JYUSB61901
 						}
 						// Returns the half-buffer size when a half was copied, otherwise 0. The
 						// caller treats only positive values as data.
-						return onceHalfReady == 1 ? (int) (_AIDoubleBuffSize * (ulong)Channels.Count/2) : 0;
+						return onceHalfReady == 1 ? (int) (_AIDoubleBuffSize * Channels.Count/2) : 0;
 					}
 					_threadException.AppendThreadException(new JYDriverException(ret, "Inner Exception"));
 					JYLog.Print("UD_AI_AsyncReTrigNextReady Error, code = {0}", ret);
@@ -2118,7 +2116,7 @@ namespace JYUSB61901
 							// The offset moves forward one rounded trigger block. The copy and the
 							// return value are the total number fetched so far, which
 							// ThdAcquireData offsets back by one block.
-							_finiteRetriggerFetchSamples += (int)(nearestOfM * (ulong)Channels.Count);
+							_finiteRetriggerFetchSamples += (int)(nearestOfM * Channels.Count);
 							// The last block ends the task: stopped is reported with it.
 							stopped = retrigStopped == 1 && transferCount == _finiteRetriggerFetchSamples;
 							Marshal.Copy(_AIReadbuffer_alignment, retbuffer, 0, _finiteRetriggerFetchSamples);
@@ -2128,7 +2126,7 @@ namespace JYUSB61901
 						// stopped is reported with no data.
 						if (retrigStopped == 1)
 						{
-							stopped = retrigStopped == 1;
+							stopped = true;
 							//stop
 							if ((ret = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID,
 									out transferCount)) !=
