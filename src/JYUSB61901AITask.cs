@@ -148,7 +148,7 @@ namespace JYUSB61901
 			}
 		}
 		//调整量程数组
-		ushort[][] _rangesArray { get; set; }
+		readonly ushort[][] _rangesArray;
 
 		Queue<WaitEvent> EventQueue { get; }
 
